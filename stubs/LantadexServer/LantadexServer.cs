@@ -18,6 +18,7 @@ namespace TelnoRex.Stubs
     {
         private HttpListener _listener = new HttpListener();
         private JObject _data;
+        private OpenAiStandIn _openAi = new OpenAiStandIn();
 
         public LantadexServer(string aDataFile)
         {
@@ -180,6 +181,41 @@ namespace TelnoRex.Stubs
                         lValues[lParam.Key] = lParam.Value;
                     }
                     return Run(lParts[1], (string)Button(lParts[1], lParts[2], lParts[lCount - 2])["Result"], lValues, lParts[lCount - 1]);
+                case "GetAiReport":
+                case "GetAiReportAsHtml":
+                case "GetAiReportAsXls":
+                    string lRequest = string.Join("/", lParts.Skip(lParts[0] == "GetAiReport" ? 4 : 3));
+                    string lChosen = _openAi.Choose(Project(lParts[1])["Objects"].Select(o => (string)o["Name"]), lRequest);
+                    if (lChosen == null)
+                    {
+                        throw new Exception("The prompt names no object of " + lParts[1]);
+                    }
+                    JArray lChosenRows = Rows(Object(lParts[1], lChosen), "");
+                    string lLayout = lParts[0] == "GetAiReportAsXls" ? string.Join("\n", Lines(lChosenRows).Select(l => string.Join("\t", l))) : Table(lChosenRows);
+                    return JsonConvert.SerializeObject(new[] { lLayout.ToBase64String() });
+                case "CallOpenAi":
+                    // the prompt may hold '/': the key and the engine are read from the end
+                    string lEngine = lParts[lParts.Length - 1];
+                    string lPrompt = string.Join("/", lParts, 1, lParts.Length - 3);
+                    string lAnswer = lPrompt == "" ? "ERROR: The prompt is empty" : lEngine == "dalle" ? _openAi.Image() : _openAi.Complete(lPrompt, lEngine);
+                    return JsonConvert.SerializeObject(new[] { lAnswer.ToBase64String() });
+                case "GetAudioScript":
+                    byte[] lAudio = FormField(aRequest, "file");
+                    return JsonConvert.SerializeObject(new[] { (lAudio.Length == 0 ? "ERROR: The upload is empty" : _openAi.Transcribe(lAudio)).ToBase64String() });
+                case "GetImageAsJson":
+                case "GetPdfAsJson":
+                case "GetDocumentAsJson":
+                    // the template's base64 may hold '/': it lies between the project (and object) and the key
+                    int lTemplateStart = lParts[0] == "GetDocumentAsJson" ? 3 : 2;
+                    // the project (and object) scanned for: an unknown one is refused
+                    JObject lScope = lTemplateStart == 3 ? Object(lParts[1], lParts[2]) : Project(lParts[1]);
+                    JObject lTemplate = JObject.Parse(string.Join("/", lParts, lTemplateStart, lParts.Length - 1 - lTemplateStart).FromBase64StringToString());
+                    byte[] lDocument = FormField(aRequest, "file");
+                    if (lDocument.Length == 0)
+                    {
+                        return JsonConvert.SerializeObject(new[] { "ERROR: The upload is empty" });
+                    }
+                    return JsonConvert.SerializeObject(new[] { _openAi.Scan(lTemplate, Encoding.UTF8.GetString(lDocument)).ToString(Formatting.None).ToBase64String() });
                 default:
                     throw new Exception("Unknown call " + lParts[0]);
             }
