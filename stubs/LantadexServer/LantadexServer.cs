@@ -118,14 +118,14 @@ namespace TelnoRex.Stubs
                     JObject lObjects = new JObject();
                     foreach (JObject lObject in Project(lParts[1])["Objects"])
                     {
-                        string lObjectType = (string)lObject["Type"];
+                        string lEntry = lObject["Type"] + "|" + lObject["Category"] + "|" + Placeholder();
                         if (lParts[0] == "ListObjects")
                         {
-                            lObjects.Add((string)lObject["Name"], lObjectType + "|" + lObject["Category"] + "|" + Placeholder());
+                            lObjects.Add((string)lObject["Name"], lEntry);
                         }
-                        else if (lObjectType == "Dashboard")
+                        else if ((string)lObject["Type"] == "Dashboard")
                         {
-                            lObjects.Add((string)lObject["Name"], lObjectType + "|" + lObject["Category"] + "|" + Placeholder() + "|" + lObject["Chart"]);
+                            lObjects.Add((string)lObject["Name"], lEntry + "|" + lObject["Chart"]);
                         }
                     }
                     return new JArray(lObjects).ToString(Formatting.None);
@@ -149,11 +149,11 @@ namespace TelnoRex.Stubs
                     switch (lParts[3])
                     {
                         case "1":
-                            return JsonConvert.SerializeObject(new[] { Table(lReportRows).ToBase64String() });
+                            return Reply(Table(lReportRows).ToBase64String());
                         case "2":
-                            return JsonConvert.SerializeObject(new[] { Placeholder() });
+                            return Reply(Placeholder());
                         case "3":
-                            return JsonConvert.SerializeObject(new[] { Convert.ToBase64String(Pdf(Lines(lReportRows).Select(l => string.Join("  ", l)))) });
+                            return Reply(Convert.ToBase64String(Pdf(Lines(lReportRows).Select(l => string.Join("  ", l)))));
                         default:
                             throw new Exception("Unknown report type " + lParts[3]);
                     }
@@ -192,16 +192,16 @@ namespace TelnoRex.Stubs
                     }
                     JArray lChosenRows = Rows(Object(lParts[1], lChosen), "");
                     string lLayout = lParts[0] == "GetAiReportAsXls" ? string.Join("\n", Lines(lChosenRows).Select(l => string.Join("\t", l))) : Table(lChosenRows);
-                    return JsonConvert.SerializeObject(new[] { lLayout.ToBase64String() });
+                    return Reply(lLayout.ToBase64String());
                 case "CallOpenAi":
                     // the prompt may hold '/': the key and the engine are read from the end
                     string lEngine = lParts[lParts.Length - 1];
                     string lPrompt = string.Join("/", lParts, 1, lParts.Length - 3);
                     string lAnswer = lPrompt == "" ? "ERROR: The prompt is empty" : lEngine == "dalle" ? _openAi.Image() : _openAi.Complete(lPrompt, lEngine);
-                    return JsonConvert.SerializeObject(new[] { lAnswer.ToBase64String() });
+                    return Reply(lAnswer.ToBase64String());
                 case "GetAudioScript":
                     byte[] lAudio = FormField(aRequest, "file");
-                    return JsonConvert.SerializeObject(new[] { (lAudio.Length == 0 ? "ERROR: The upload is empty" : _openAi.Transcribe(lAudio)).ToBase64String() });
+                    return Reply((lAudio.Length == 0 ? "ERROR: The upload is empty" : _openAi.Transcribe(lAudio)).ToBase64String());
                 case "GetImageAsJson":
                 case "GetPdfAsJson":
                 case "GetDocumentAsJson":
@@ -213,9 +213,9 @@ namespace TelnoRex.Stubs
                     byte[] lDocument = FormField(aRequest, "file");
                     if (lDocument.Length == 0)
                     {
-                        return JsonConvert.SerializeObject(new[] { "ERROR: The upload is empty" });
+                        return Reply("ERROR: The upload is empty");
                     }
-                    return JsonConvert.SerializeObject(new[] { _openAi.Scan(lTemplate, Encoding.UTF8.GetString(lDocument)).ToString(Formatting.None).ToBase64String() });
+                    return Reply(_openAi.Scan(lTemplate, Encoding.UTF8.GetString(lDocument)).ToString(Formatting.None).ToBase64String());
                 default:
                     throw new Exception("Unknown call " + lParts[0]);
             }
@@ -282,7 +282,7 @@ namespace TelnoRex.Stubs
             {
                 lResult = "DATA:" + Rows(Object(aProjectName, lResult.Substring(5)), aParams).ToString(Formatting.None).ToBase64String();
             }
-            return JsonConvert.SerializeObject(new[] { lResult });
+            return Reply(lResult);
         }
 
         // Replaces each posted row in the object's rows by its first column's value, or adds it.
@@ -305,11 +305,11 @@ namespace TelnoRex.Stubs
                         lOld.Replace(lRow);
                     }
                 }
-                return JsonConvert.SerializeObject(new[] { "SUCCESS" });
+                return Reply("SUCCESS");
             }
             catch (Exception lEx)
             {
-                return JsonConvert.SerializeObject(new[] { lEx.Message });
+                return Reply(lEx.Message);
             }
         }
 
@@ -373,6 +373,12 @@ namespace TelnoRex.Stubs
             }
             lPdf.Append("trailer\n<< /Size " + (lObjects.Length + 1) + " /Root 1 0 R >>\nstartxref\n" + lXref + "\n%%EOF\n");
             return Encoding.ASCII.GetBytes(lPdf.ToString());
+        }
+
+        // A JSON array of one string, as most of the calls answer.
+        private static string Reply(string aValue)
+        {
+            return JsonConvert.SerializeObject(new[] { aValue });
         }
 
         // A blank PNG, base64: the stand-in has no real images.
