@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
@@ -15,18 +16,20 @@ namespace TelnoRex
             Console.WriteLine("User " + lUser.Username + ": Superuser=" + lUser.Superuser + " AiReports=" + lUser.AiReports + " AiAssistant=" + lUser.AiAssistant
                 + " AiScanner=" + lUser.AiScanner + " AiImages=" + lUser.AiImages + " AiTranscription=" + lUser.AiTranscription);
 
-            foreach (LantadexProject lProject in lApi.ListProjects())
+            List<LantadexProject> lProjects = lApi.ListProjects();
+            foreach (LantadexProject lProject in lProjects)
             {
                 Console.WriteLine("Project " + lProject.Name);
             }
 
-            string lProjectName = lApi.ListProjects()[0].Name;
-            foreach (LantadexObject lObject in lApi.ListObjects(lProjectName))
+            string lProjectName = lProjects[0].Name;
+            List<LantadexObject> lObjects = lApi.ListObjects(lProjectName);
+            foreach (LantadexObject lObject in lObjects)
             {
                 Console.WriteLine("  " + lObject.ObjectType + " " + lObject.Name + " (" + lObject.Category + ")");
             }
 
-            LantadexObject lDataEntry = lApi.ListObjects(lProjectName).First(o => o.ObjectType == LantadexObjectType.DataEntry);
+            LantadexObject lDataEntry = lObjects.First(o => o.ObjectType == LantadexObjectType.DataEntry);
             DataTable lTable = lApi.GetData(lProjectName, lDataEntry.Name, "");
             Console.WriteLine("Rows of " + lDataEntry.Name + ":");
             foreach (DataRow lRow in lTable.Rows)
