@@ -79,12 +79,15 @@ namespace TelnoRex.Tests
             Assert.Equal(typeof(bool), lTable.Columns["Active"].DataType);
             Assert.Equal(typeof(DateTime), lTable.Columns["Joined"].DataType);
             Assert.Equal(typeof(byte[]), lTable.Columns["Photo"].DataType);
-            Assert.Equal(new DateTime(2024, 3, 15), lTable.Rows[0]["Joined"]);
+            Assert.Equal(new DateTime(2024, 3, 15, 10, 30, 0), lTable.Rows[0]["Joined"]);
             Assert.Equal(new byte[] { 1, 2, 3 }, lTable.Rows[0]["Photo"]);
             Assert.Equal(true, lTable.Rows[0]["Active"]);
             Assert.Equal("NO", lTable.Rows[0]["Country"]);
             Assert.Equal("Countries.Code", lTable.Columns["Country"].Namespace);
             Assert.Equal("Countries.Name", lTable.Columns["Country"].Caption);
+            // Cleo's photo is null: her row keeps its columns
+            Assert.Equal(DBNull.Value, lTable.Rows[1]["Photo"]);
+            Assert.Equal("DK", lTable.Rows[1]["Country"]);
         }
 
         [Fact]

@@ -338,7 +338,7 @@ namespace TelnoRex
                                 {
                                     JToken lJToken = lJTokensLevel2.ElementAt(i);
 
-                                    lValue = lJToken.First != null ? lJToken.First.Value<object>() : "";
+                                    lValue = lJToken.First != null ? (lJToken.First.Type == JTokenType.Null ? DBNull.Value : lJToken.First.Value<object>()) : "";
                                     if (lValue != null)
                                     {
                                         lsValue = lValue.ToString();
@@ -354,7 +354,7 @@ namespace TelnoRex
                                         else if (lsValue.StartsWith("DT:"))
                                         {
                                             DateTime lDT;
-                                            DateTime.TryParse(lsValue.Split(':')[1].Trim(), out lDT);
+                                            DateTime.TryParse(lsValue.Substring("DT:".Length).Trim(), out lDT);
                                             lValue = lDT; 
                                             
                                             if (lResult.Columns[i].DataType == typeof(string))
@@ -510,7 +510,7 @@ namespace TelnoRex
                                 {
                                     JToken lJToken = lJTokensLevel2.ElementAt(i);
 
-                                    lValue = lJToken.First != null ? lJToken.First.Value<object>() : "";
+                                    lValue = lJToken.First != null ? (lJToken.First.Type == JTokenType.Null ? DBNull.Value : lJToken.First.Value<object>()) : "";
                                     if (lValue != null)
                                     {
                                         lsValue = lValue.ToString();
@@ -526,7 +526,7 @@ namespace TelnoRex
                                         else if (lsValue.StartsWith("DT:"))
                                         {
                                             DateTime lDT;
-                                            DateTime.TryParse(lsValue.Split(':')[1].Trim(), out lDT);
+                                            DateTime.TryParse(lsValue.Substring("DT:".Length).Trim(), out lDT);
                                             lValue = lDT;
 
                                             if (lResult.Columns[i].DataType == typeof(string))
@@ -846,7 +846,7 @@ namespace TelnoRex
                                 {
                                     JToken lJToken = lJTokensLevel2.ElementAt(i);
 
-                                    lValue = lJToken.First != null ? lJToken.First.Value<object>() : "";
+                                    lValue = lJToken.First != null ? (lJToken.First.Type == JTokenType.Null ? DBNull.Value : lJToken.First.Value<object>()) : "";
                                     if (lValue != null)
                                     {
                                         lsValue = lValue.ToString();
@@ -862,7 +862,7 @@ namespace TelnoRex
                                         else if (lsValue.StartsWith("DT:"))
                                         {
                                             DateTime lDT;
-                                            DateTime.TryParse(lsValue.Split(':')[1].Trim(), out lDT);
+                                            DateTime.TryParse(lsValue.Substring("DT:".Length).Trim(), out lDT);
                                             lValue = lDT;
 
                                             if (lResult.Columns[i].DataType == typeof(string))
