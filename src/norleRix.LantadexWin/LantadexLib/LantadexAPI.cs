@@ -85,10 +85,8 @@ namespace TelnoRex
             try
             {
                 byte[] lBytes = Convert.FromBase64String(base64String);
-                using (MemoryStream ms = new MemoryStream(lBytes))
-                {
-                    lBitmapResult = new Bitmap(ms);
-                }
+                // the bitmap reads its stream for as long as it lives, so the stream stays open
+                lBitmapResult = new Bitmap(new MemoryStream(lBytes));
             }
             catch (Exception)
             {
