@@ -52,8 +52,8 @@ namespace TelnoRex.Tests
 
             Assert.Equal(LantadexActionType.Child, lActions[0].ActionType);
             Assert.Equal("Orders", lActions[0].ForeignTable);
-            Assert.Equal(new[] { "CustomerId" }, lActions[0].ForeignColumns);
-            Assert.Equal(new[] { "Id" }, lActions[0].LocalColumns);
+            Assert.Equal(new[] { "CustomerId", "City" }, lActions[0].ForeignColumns);
+            Assert.Equal(new[] { "Id", "City" }, lActions[0].LocalColumns);
             Assert.NotNull(lActions[0].Image);
             Assert.Equal(LantadexActionType.CustomButton, lActions[1].ActionType);
             Assert.Equal("Greet", lActions[1].Caption);
@@ -68,9 +68,11 @@ namespace TelnoRex.Tests
 
             DataTable lTable = _api.GetChildData("Shop", lOrders, lAda);
             List<Order> lObjects = _api.GetChildData<Order>("Shop", lOrders, new { Id = 2 });
+            List<Order> lToBergen = _api.GetChildData<Order>("Shop", lOrders, new { Id = 1, City = "Bergen" });
 
-            Assert.Equal(new[] { "Lamp", "Desk" }, lTable.Rows.Cast<DataRow>().Select(r => r["Item"]));
+            Assert.Equal(new[] { "Lamp" }, lTable.Rows.Cast<DataRow>().Select(r => r["Item"]));
             Assert.Equal(12, Assert.Single(lObjects).OrderId);
+            Assert.Equal("Desk", Assert.Single(lToBergen).Item);
         }
 
         [Fact]

@@ -928,7 +928,6 @@ namespace TelnoRex
                             if (i < aActionParam.LocalColumns.Count - 1)
                                 lParams += ",";
                         }
-                        break;
                     }
                 }
             }
