@@ -28,7 +28,7 @@ namespace TelnoRex.Tests
             string lTable = "<table><tr><td>Month</td><td>Total</td></tr><tr><td>January</td><td>1200</td></tr><tr><td>February</td><td>950</td></tr></table>";
 
             Assert.Equal(lTable, Encoding.UTF8.GetString(_api.GetAiReport("Shop", "turnover by month").ToArray()));
-            Assert.Equal(lTable, _api.GetAiReportAsHtml("Shop", "Turnover by month"));
+            Assert.Equal(lTable, _api.GetAiReportAsHtml("Shop", "Top #2 months of Turnover"));
             Assert.Equal("Month\tTotal\nJanuary\t1200\nFebruary\t950", Encoding.UTF8.GetString(_api.GetAiReportAsXls("Shop", "Turnover").ToArray()));
         }
 
@@ -37,6 +37,7 @@ namespace TelnoRex.Tests
         {
             Assert.Equal("gpt read 3 words: who is Ada", _api.CallOpenAi("who is Ada", LantadexOpenAiEngine.GPT));
             Assert.Equal("davinci read 1 words: hello", _api.CallOpenAi("hello", LantadexOpenAiEngine.Davinci));
+            Assert.Equal("gpt read 4 words: is 1/2 #1? yes", _api.CallOpenAi("is 1/2 #1? yes", LantadexOpenAiEngine.GPT));
             Assert.StartsWith("data:image/png;base64,iVBOR", _api.CallOpenAi("a lamp", LantadexOpenAiEngine.DALLE));
         }
 

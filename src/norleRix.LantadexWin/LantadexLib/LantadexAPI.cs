@@ -1073,7 +1073,7 @@ namespace TelnoRex
 
             using (HttpClient client = new HttpClient(_Username, _Password))
             {
-                string lURL = _BaseURL + "/GetAiReport/" + aProjectName + "/" + this._OpenAiKey + "/1/" + aPrompt + "//";
+                string lURL = _BaseURL + "/GetAiReport/" + aProjectName + "/" + this._OpenAiKey + "/1/" + Uri.EscapeDataString(aPrompt) + "//";
 
                 HttpWebResponse response = client.GetAsync(lURL, _Timeout);
 
@@ -1113,7 +1113,7 @@ namespace TelnoRex
 
             using (HttpClient client = new HttpClient(_Username, _Password))
             {
-                string lURL = _BaseURL + "/GetAiReportAsHtml/" + aProjectName + "/" + this._OpenAiKey + "/" + aPrompt + "//";
+                string lURL = _BaseURL + "/GetAiReportAsHtml/" + aProjectName + "/" + this._OpenAiKey + "/" + Uri.EscapeDataString(aPrompt) + "//";
 
                 HttpWebResponse response = client.GetAsync(lURL, _Timeout);
 
@@ -1152,7 +1152,7 @@ namespace TelnoRex
 
             using (HttpClient client = new HttpClient(_Username, _Password))
             {
-                string lURL = _BaseURL + "/GetAiReportAsXls/" + aProjectName + "/" + this._OpenAiKey + "/" + aPrompt +"//"; 
+                string lURL = _BaseURL + "/GetAiReportAsXls/" + aProjectName + "/" + this._OpenAiKey + "/" + Uri.EscapeDataString(aPrompt) +"//"; 
 
                 HttpWebResponse response = client.GetAsync(lURL, _Timeout);
 
@@ -1731,7 +1731,7 @@ namespace TelnoRex
                         break;
                 }
 
-                string lURL = _BaseURL + "/CallOpenAi/" + aPrompt + "/" + aOpenAiKey + "/" + lEngine + "//";
+                string lURL = _BaseURL + "/CallOpenAi/" + Uri.EscapeDataString(aPrompt) + "/" + aOpenAiKey + "/" + lEngine + "//";
 
                 HttpWebResponse response = client.GetAsync(lURL, this._Timeout);
 
