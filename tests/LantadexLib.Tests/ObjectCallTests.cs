@@ -142,7 +142,7 @@ namespace TelnoRex.Tests
             Assert.Equal(LantadexFunctionResultType.Map, lMap.ResultType);
             Assert.Equal("Oslo", lMap.Content);
             Assert.Equal(LantadexFunctionResultType.Browse, lBrowse.ResultType);
-            Assert.Equal("www.example.org/Ada", lBrowse.Content);
+            Assert.Equal("https://www.example.org/Ada", lBrowse.Content);
             Assert.Equal(LantadexFunctionResultType.Data, lData.ResultType);
             Assert.Equal(new[] { "Ada", "Cleo" }, lData.ContentObjects.Select(o => (string)((JObject)o)["Name"]));
             Assert.Equal(LantadexFunctionResultType.Message, lMessage.ResultType);

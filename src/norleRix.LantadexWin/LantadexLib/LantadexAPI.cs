@@ -1347,7 +1347,7 @@ namespace TelnoRex
                             else if (lObject.StartsWith("BROWSE:"))
                             {
                                 lResult.ResultType = LantadexFunctionResultType.Browse;
-                                lResult.Content = lObject.Split(':')[1];
+                                lResult.Content = lObject.Substring("BROWSE:".Length);
                             }
                             else if (lObject.StartsWith("DATA:"))
                             {
@@ -1454,7 +1454,7 @@ namespace TelnoRex
                             else if (lObject.StartsWith("BROWSE:"))
                             {
                                 lResult.ResultType = LantadexFunctionResultType.Browse;
-                                lResult.Content = lObject.Split(':')[1];
+                                lResult.Content = lObject.Substring("BROWSE:".Length);
                             }
                             else if (lObject.StartsWith("DATA:"))
                             {
