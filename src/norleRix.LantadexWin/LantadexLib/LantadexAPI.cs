@@ -1495,7 +1495,7 @@ namespace TelnoRex
 
                 using (FileStream fs = new FileStream("lantadex.mp4", System.IO.FileMode.Create))
                 {
-                    byte[] lBytes = aFile.ToArray(); ;
+                    byte[] lBytes = aFile.ToArray();
                     fs.Write(lBytes, 0, lBytes.Length);
                     fs.Flush();
                     fs.Close();   
@@ -1550,7 +1550,7 @@ namespace TelnoRex
 
                 using (FileStream fs = new FileStream(lFilename, System.IO.FileMode.OpenOrCreate))
                 {
-                    byte[] lBytes = aFile.ToArray(); ;
+                    byte[] lBytes = aFile.ToArray();
                     fs.Write(lBytes, 0, lBytes.Length);
                     fs.Flush();
                     fs.Close();
@@ -1605,7 +1605,7 @@ namespace TelnoRex
 
                 using (FileStream fs = new FileStream(lFilename, System.IO.FileMode.OpenOrCreate))
                 {
-                    byte[] lBytes = aFile.ToArray(); ;
+                    byte[] lBytes = aFile.ToArray();
                     fs.Write(lBytes, 0, lBytes.Length);
                     fs.Flush();
                     fs.Close();
@@ -1661,7 +1661,7 @@ namespace TelnoRex
 
                 using (FileStream fs = new FileStream(lFilename, System.IO.FileMode.OpenOrCreate))
                 {
-                    byte[] lBytes = aFile.ToArray(); ;
+                    byte[] lBytes = aFile.ToArray();
                     fs.Write(lBytes, 0, lBytes.Length);
                     fs.Flush();
                     fs.Close();
