@@ -174,7 +174,7 @@ namespace TelnoRex
                                     JToken lJToken = lJTokensLevel2.ElementAt(i);
 
                                     LantadexObject o = new LantadexObject();
-                                    o.Name = lJToken.Path.Replace("[0].", "").Replace("[0][\'", "").Replace("\']", "");
+                                    o.Name = lJToken.Path.Replace("[0].", "").Replace("[0]['", "").Replace("']", "");
 
                                     lObject = lJToken.First != null ? lJToken.First.Value<string>() : "";
                                     if (!string.IsNullOrEmpty(lObject))
@@ -241,7 +241,7 @@ namespace TelnoRex
                                     JToken lJToken = lJTokensLevel2.ElementAt(i);
 
                                     LantadexDashboardObject o = new LantadexDashboardObject();
-                                    o.Name = lJToken.Path.Replace("[0].", "").Replace("[0][\'", "").Replace("\']", "");
+                                    o.Name = lJToken.Path.Replace("[0].", "").Replace("[0]['", "").Replace("']", "");
 
                                     lObject = lJToken.First != null ? lJToken.First.Value<string>() : "";
                                     if (!string.IsNullOrEmpty(lObject))
