@@ -672,7 +672,7 @@ namespace TelnoRex
             {
                 string lURL = _BaseURL + "/GetActions/" + aProjectName + "/" + aObjectName + "//";
                 string lObject = "";
-                string lJToken = "";
+                string lPropertyName = "";
 
                 HttpWebResponse response = client.GetAsync(lURL, _Timeout);
 
@@ -693,10 +693,10 @@ namespace TelnoRex
                                 {
                                     JToken lJToken2 = lJTokensLevel2.ElementAt(i);
 
-                                    lJToken = lJToken2.Path.Replace("[" + idx.ToString() + "].", "");
+                                    lPropertyName = lJToken2.Path.Replace("[" + idx.ToString() + "].", "");
                                     lObject = lJToken2.First != null ? lJToken2.First.Value<string>() : "";
 
-                                    switch (lJToken)
+                                    switch (lPropertyName)
                                     {
                                         case "Caption":
                                             o.Caption = lObject;
