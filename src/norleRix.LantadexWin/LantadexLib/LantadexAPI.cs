@@ -404,8 +404,8 @@ namespace TelnoRex
 
                 object lValue = null;
 
-                List<int> lDataKeys1 = new List<int>();
-                List<int> lDataKeys2 = new List<int>();
+                List<int> lPropertyIndexes = new List<int>();
+                List<int> lColumnIndexes = new List<int>();
                 int lDataIndex;
 
                 for (int f1 = 0; f1 < lPropertyInfoList.Count; f1++)
@@ -414,8 +414,8 @@ namespace TelnoRex
                     {
                         if (lPropertyInfoList[f1].Name == lDR.GetName(f2))
                         {
-                            lDataKeys1.Add(f1);
-                            lDataKeys2.Add(f2);
+                            lPropertyIndexes.Add(f1);
+                            lColumnIndexes.Add(f2);
                         }
                     }
                 }
@@ -428,7 +428,7 @@ namespace TelnoRex
                     for (int i = 0; i < lDR.FieldCount; i++)
                     {
                         lValue = lDR.GetValue(i);
-                        lDataIndex = lDataKeys2.IndexOf(i);
+                        lDataIndex = lColumnIndexes.IndexOf(i);
 
                         if (lValue.GetType() == typeof(System.DBNull) || lDataIndex < 0)
                         {
@@ -440,25 +440,25 @@ namespace TelnoRex
                             {
                                 lValue = lValue.ToString();
                             }
-                            if (lPropertyInfoList[lDataKeys1[lDataIndex]].PropertyType == typeof(System.DateTime))
+                            if (lPropertyInfoList[lPropertyIndexes[lDataIndex]].PropertyType == typeof(System.DateTime))
                             {
                                 lValue = System.Convert.ToDateTime(lValue);
                             }
-                            else if (lPropertyInfoList[lDataKeys1[lDataIndex]].PropertyType == typeof(System.Decimal))
+                            else if (lPropertyInfoList[lPropertyIndexes[lDataIndex]].PropertyType == typeof(System.Decimal))
                             {
                                 lValue = System.Convert.ToDecimal(lValue);
                             }
-                            else if (lPropertyInfoList[lDataKeys1[lDataIndex]].PropertyType == typeof(System.Int32))
+                            else if (lPropertyInfoList[lPropertyIndexes[lDataIndex]].PropertyType == typeof(System.Int32))
                             {
                                 lValue = int.Parse(lValue.ToString());
                             }
                             try
                             {
-                                lPropertyInfoList[lDataKeys1[lDataIndex]].SetValue(lData, lValue, null);
+                                lPropertyInfoList[lPropertyIndexes[lDataIndex]].SetValue(lData, lValue, null);
                             }
                             catch
                             {
-                                lPropertyInfoList[lDataKeys1[lDataIndex]].SetValue(lData, lValue.ToString(), null);
+                                lPropertyInfoList[lPropertyIndexes[lDataIndex]].SetValue(lData, lValue.ToString(), null);
                             }
                         }
                     }
@@ -944,8 +944,8 @@ namespace TelnoRex
 
                 lValue = null;
 
-                List<int> lDataKeys1 = new List<int>();
-                List<int> lDataKeys2 = new List<int>();
+                List<int> lPropertyIndexes = new List<int>();
+                List<int> lColumnIndexes = new List<int>();
                 int lDataIndex;
 
                 for (int f1 = 0; f1 < lPropertyInfoList2.Count; f1++)
@@ -954,8 +954,8 @@ namespace TelnoRex
                     {
                         if (lPropertyInfoList2[f1].Name == lDR.GetName(f2))
                         {
-                            lDataKeys1.Add(f1);
-                            lDataKeys2.Add(f2);
+                            lPropertyIndexes.Add(f1);
+                            lColumnIndexes.Add(f2);
                         }
                     }
                 }
@@ -968,7 +968,7 @@ namespace TelnoRex
                     for (int i = 0; i < lDR.FieldCount; i++)
                     {
                         lValue = lDR.GetValue(i);
-                        lDataIndex = lDataKeys2.IndexOf(i);
+                        lDataIndex = lColumnIndexes.IndexOf(i);
 
                         if (lValue.GetType() == typeof(System.DBNull) || lDataIndex < 0)
                         {
@@ -980,25 +980,25 @@ namespace TelnoRex
                             {
                                 lValue = lValue.ToString();
                             }
-                            if (lPropertyInfoList2[lDataKeys1[lDataIndex]].PropertyType == typeof(System.DateTime))
+                            if (lPropertyInfoList2[lPropertyIndexes[lDataIndex]].PropertyType == typeof(System.DateTime))
                             {
                                 lValue = System.Convert.ToDateTime(lValue);
                             }
-                            else if (lPropertyInfoList2[lDataKeys1[lDataIndex]].PropertyType == typeof(System.Decimal))
+                            else if (lPropertyInfoList2[lPropertyIndexes[lDataIndex]].PropertyType == typeof(System.Decimal))
                             {
                                 lValue = System.Convert.ToDecimal(lValue);
                             }
-                            else if (lPropertyInfoList2[lDataKeys1[lDataIndex]].PropertyType == typeof(System.Int32))
+                            else if (lPropertyInfoList2[lPropertyIndexes[lDataIndex]].PropertyType == typeof(System.Int32))
                             {
                                 lValue = int.Parse(lValue.ToString());
                             }
                             try
                             {
-                                lPropertyInfoList2[lDataKeys1[lDataIndex]].SetValue(lData, lValue, null);
+                                lPropertyInfoList2[lPropertyIndexes[lDataIndex]].SetValue(lData, lValue, null);
                             }
                             catch
                             {
-                                lPropertyInfoList2[lDataKeys1[lDataIndex]].SetValue(lData, lValue.ToString(), null);
+                                lPropertyInfoList2[lPropertyIndexes[lDataIndex]].SetValue(lData, lValue.ToString(), null);
                             }
                         }
                     }
